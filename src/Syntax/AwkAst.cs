@@ -10,7 +10,7 @@ internal sealed record AwkProgram(
     IReadOnlyList<AwkStatement> Begin,
     IReadOnlyList<AwkRule> Rules,
     IReadOnlyList<AwkStatement> End);
-internal sealed record AwkRule(AwkExpression Pattern, IReadOnlyList<AwkStatement> Statements);
+internal sealed record AwkRule(AwkExpression? Pattern, IReadOnlyList<AwkStatement> Statements);
 internal abstract record AwkStatement;
 internal sealed record AwkPrint(IReadOnlyList<AwkExpression> Values) : AwkStatement;
 internal sealed record AwkAssignment(string Name, AwkExpression Value) : AwkStatement;
