@@ -151,7 +151,9 @@ internal sealed class AwkCGenerator
     {
         return expression switch
         {
-            AwkNumber number => number.Value,
+            // AWK numbers are doubles: a literal of digits alone gets ".0", so C neither divides it as
+            // an integer nor reads a leading zero as octal.
+            AwkNumber number => number.Value.All(char.IsAsciiDigit) ? number.Value + ".0" : number.Value,
             AwkString text => StringLiteral(text.Value),
             AwkVariable variable => VariableName(variable.Name),
             AwkRecord => "__awk_record",

@@ -96,7 +96,7 @@ internal sealed class AwkLexer
 
         var text = _source[start.._position];
         // The parse result is discarded; only the validated text is kept, and the generator later
-        // emits it into the C source as written.
+        // emits it into the C source as a double constant.
         if (!double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out _)) throw Error(line, column, $"Invalid number '{text}'.");
         return new AwkToken(AwkTokenKind.Number, text, line, column);
     }

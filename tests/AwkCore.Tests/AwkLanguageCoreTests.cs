@@ -19,10 +19,10 @@ public sealed class AwkLanguageCoreTests
                 total = total + NR * 2 - 1
                 if (NR == 1) print "first" else print "other"
             }
-            END { print total }
+            END { print total, 7 / 2, 010 }
             """;
 
-        Assert.Equal("start\nfirst\nlater b\nother\n6\n", Run(script, "a\nskip\nb\n"));
+        Assert.Equal("start\nfirst\nlater b\nother\n6 3.5 10\n", Run(script, "a\nskip\nb\n"));
     }
 
     [Theory]
