@@ -142,7 +142,7 @@ internal sealed class AwkParser(IReadOnlyList<AwkToken> tokens)
 
         // An identifier followed by "=" is an assignment; Peek clamps at the end token, so looking
         // past the last token cannot go out of range.
-        if (Current.Kind == AwkTokenKind.Identifier && Peek(1).Text == "=")
+        if (Current.Kind == AwkTokenKind.Identifier && Peek(1) is { Kind: AwkTokenKind.Symbol, Text: "=" })
         {
             var target = Advance().Text;
             Advance();
@@ -169,7 +169,7 @@ internal sealed class AwkParser(IReadOnlyList<AwkToken> tokens)
         {
             // Tokens that are not binary operators get -1, below every minimumPrecedence, which
             // ends the loop.
-            var precedence = GetPrecedence(Current.Text);
+            var precedence = Current.Kind == AwkTokenKind.Symbol ? GetPrecedence(Current.Text) : -1;
             if (precedence < minimumPrecedence)
             {
                 break;
@@ -186,7 +186,7 @@ internal sealed class AwkParser(IReadOnlyList<AwkToken> tokens)
     {
         // Unary operators recurse into ParseUnary, so they bind tighter than any binary operator:
         // "-a * b" is "(-a) * b".
-        if (Current.Text is "!" or "-")
+        if (Current is { Kind: AwkTokenKind.Symbol, Text: "!" or "-" })
         {
             var op = Advance();
             return new AwkUnary(op.Text, ParseUnary());
@@ -246,7 +246,7 @@ internal sealed class AwkParser(IReadOnlyList<AwkToken> tokens)
         Advance();
         return true;
     }
-    private bool Check(string text) => Current.Text == text;
+    private bool Check(string text) => Current.Kind == AwkTokenKind.Symbol && Current.Text == text;
 
     private void Expect(string text)
     {

@@ -25,6 +25,12 @@ public sealed class AwkLanguageCoreTests
         Assert.Equal("start\nfirst\nlater b\nother\n6 3.5 10\n", Run(script, "a\nskip\nb\n"));
     }
 
+    [Fact]
+    public void StringsWhoseTextIsASymbolStayStrings()
+    {
+        Assert.Equal(";\n}\n-\n(\n", Run("BEGIN { print \";\"; print \"}\"; print \"-\"; print \"(\" }", string.Empty));
+    }
+
     [Theory]
     [InlineData("{ print $1 }", "Line 1, column 9: ")]
     [InlineData("{ print \"open }", "Line 1, column 9: ")]
