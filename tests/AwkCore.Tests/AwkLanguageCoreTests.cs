@@ -31,6 +31,14 @@ public sealed class AwkLanguageCoreTests
         Assert.Equal(";\n}\n-\n(\n", Run("BEGIN { print \";\"; print \"}\"; print \"-\"; print \"(\" }", string.Empty));
     }
 
+    [Fact]
+    public void KeyboardReadCharacterReadsFromTheHostRuntime()
+    {
+        const string script = """BEGIN { if (KEYBOARD_READ_CHARACTER() == "y") print "yes", keyboard_read_character() }""";
+
+        Assert.Equal("yes z\n", Run(script, "yz", "-include", Path.Combine(AppContext.BaseDirectory, "rb_runtime.h")));
+    }
+
     [Theory]
     [InlineData("{ print $1 }", "Line 1, column 9: ")]
     [InlineData("{ print \"open }", "Line 1, column 9: ")]
