@@ -73,6 +73,12 @@ public sealed class AwkLanguageCoreTests
         Assert.Equal("# done", Find(SyntaxTokenCategory.Comment));
     }
 
+    [Fact]
+    public void GetManualMarkdownReturnsTheManual()
+    {
+        Assert.StartsWith("# AWK (record-processing subset)", _core.GetManualMarkdown());
+    }
+
     /// <summary>
     /// Builds the generated C with the machine's cc and runs it on the given input lines.
     /// </summary>
