@@ -17,7 +17,7 @@ if (args is not [var path])
     return 1;
 }
 
-if (!core.SourceExtensions.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase))
+if (!core.SourceExtensions.Contains(Path.GetExtension(path)))
 {
     Console.Error.WriteLine($"{core.Name} takes {string.Join(", ", core.SourceExtensions)} files, not '{path}'.");
     return 1;
