@@ -220,10 +220,11 @@ internal sealed class AwkCGenerator
     }
 
     /// <summary>
-    /// Characters outside ASCII letters, digits and underscore become "_" plus four hex digits of
-    /// their code. For example, "é" becomes "_00E9". The prefix keeps names clear of C keywords.
+    /// Characters outside ASCII letters and digits become "_" plus four hex digits of their code,
+    /// and an underscore becomes "__", so "é" ("_00E9") and "_00E9" ("__00E9") stay apart. The
+    /// prefix keeps names clear of C keywords.
     /// </summary>
-    private static string VariableName(string name) => name == "NR" ? "__awk_NR" : "__awk_var_" + string.Concat(name.Select(character => char.IsAsciiLetterOrDigit(character) || character == '_' ? character.ToString() : $"_{((int)character).ToString("X4", CultureInfo.InvariantCulture)}"));
+    private static string VariableName(string name) => name == "NR" ? "__awk_NR" : "__awk_var_" + string.Concat(name.Select(character => char.IsAsciiLetterOrDigit(character) ? character.ToString() : character == '_' ? "__" : $"_{((int)character).ToString("X4", CultureInfo.InvariantCulture)}"));
 
     /// <summary>
     /// Backslashes are escaped first so the escapes added afterwards are not doubled.
