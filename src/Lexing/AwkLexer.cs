@@ -52,13 +52,13 @@ internal sealed class AwkLexer
                 continue;
             }
 
-            var line2 = _line; var column2 = _column;
+            var characterLine = _line; var characterColumn = _column;
             // Two-character operators are matched before single characters, so "<=" is never split
             // into "<" and "=".
             var two = _position + 1 < _source.Length ? _source.Substring(_position, 2) : string.Empty;
-            if (two is "==" or "!=" or "<=" or ">=" or "&&" or "||") { tokens.Add(new AwkToken(AwkTokenKind.Symbol, two, line2, column2)); Advance(); Advance(); continue; }
-            if ("{}(),;+-*/!<>=".Contains(character)) { tokens.Add(new AwkToken(AwkTokenKind.Symbol, character.ToString(), line2, column2)); Advance(); continue; }
-            throw Error(line2, column2, $"Unexpected character '{character}'.");
+            if (two is "==" or "!=" or "<=" or ">=" or "&&" or "||") { tokens.Add(new AwkToken(AwkTokenKind.Symbol, two, characterLine, characterColumn)); Advance(); Advance(); continue; }
+            if ("{}(),;+-*/!<>=".Contains(character)) { tokens.Add(new AwkToken(AwkTokenKind.Symbol, character.ToString(), characterLine, characterColumn)); Advance(); continue; }
+            throw Error(characterLine, characterColumn, $"Unexpected character '{character}'.");
         }
 
         tokens.Add(new AwkToken(AwkTokenKind.End, string.Empty, _line, _column));
