@@ -161,7 +161,7 @@ internal sealed class AwkCGenerator
             AwkCall call => $"{call.Name}({string.Join(", ", call.Arguments.Select(Expression))})",
             AwkUnary unary => IsString(unary.Operand) ? throw new FormatException("Unary numeric operators cannot be applied to strings or $0.") : $"({unary.Operator}{Expression(unary.Operand)})",
             AwkBinary binary when binary.Operator is "==" or "!=" => IsString(binary.Left) && IsString(binary.Right)
-                ? $"(strcmp({Expression(binary.Left)}, {Expression(binary.Right)}) {(binary.Operator == "==" ? "==" : "!=")} 0)"
+                ? $"(strcmp({Expression(binary.Left)}, {Expression(binary.Right)}) {binary.Operator} 0)"
                 : IsString(binary.Left) || IsString(binary.Right) ? throw new FormatException("String equality requires two strings (a string literal or $0).") : $"({Expression(binary.Left)} {binary.Operator} {Expression(binary.Right)})",
             AwkBinary { Operator: "+" or "-" or "*" or "/" } binary when IsString(binary.Left) || IsString(binary.Right) => throw new FormatException("Arithmetic operators require numeric values."),
             AwkBinary binary when IsString(binary.Left) || IsString(binary.Right) => throw new FormatException("String values support equality comparisons only."),
